@@ -2,7 +2,7 @@
 # Installs what is missing (Debian packages), builds everything and runs every test.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-packages="mono-complete"
+packages="mono-complete xvfb xclip"
 missing=""
 for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
 if [ -n "$missing" ]; then
@@ -10,4 +10,10 @@ if [ -n "$missing" ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q $missing
 fi
 dotnet build
+# An X server of its own for the clipboard test.
+display_file=$(mktemp)
+Xvfb -displayfd 3 -nolisten tcp 3>"$display_file" 2>/dev/null &
+trap 'kill $(jobs -p) 2>/dev/null' EXIT
+while [ ! -s "$display_file" ]; do sleep 0.1; done
+export DISPLAY=":$(cat "$display_file")"
 dotnet test --no-build

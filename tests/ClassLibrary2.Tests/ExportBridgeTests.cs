@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using ClassLibrary2;
@@ -25,6 +27,21 @@ namespace ClassLibrary2.Tests
                 ReadGbk(ExportBridge.FilterText_HtmlEntityA("a<b & 中文 😀 ﾀ")));
             Assert.Equal("&gt;&quot;&#39;&#xD800;x",
                 ReadGbk(ExportBridge.FilterText_HtmlEntityA(">\"'\uD800x")));
+        }
+
+        [Fact]
+        public void GetClipboardText_ReadsTheX11ClipboardAsEntityText()
+        {
+            // xclip serves one request and exits, which leaves the clipboard empty again.
+            var start = new ProcessStartInfo("xclip", "-selection clipboard -loops 1") { UseShellExecute = false, RedirectStandardInput = true };
+            using (Process xclip = Process.Start(start))
+            {
+                using (var stdin = new StreamWriter(xclip.StandardInput.BaseStream, new UTF8Encoding(false)))
+                    stdin.Write("x<y 中 😀 ﾀ");
+                xclip.WaitForExit();
+            }
+            Assert.Equal("x&lt;y 中 &#x1F600; &#xFF80;", ReadGbk(ExportBridge.GetClipboardText_HtmlEntity()));
+            Assert.Equal("", ReadGbk(ExportBridge.GetClipboardText_HtmlEntity()));
         }
 
         [Fact]
