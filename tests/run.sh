@@ -10,10 +10,11 @@ if [ -n "$missing" ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q $missing
 fi
 dotnet build
-# An X server of its own for the clipboard test.
+# The SFTP, FTP and SOCKS5 servers, and an X server of its own for the clipboard test.
+bash tests/servers.sh
 display_file=$(mktemp)
 Xvfb -displayfd 3 -nolisten tcp 3>"$display_file" 2>/dev/null &
-trap 'kill $(jobs -p) 2>/dev/null' EXIT
+trap 'kill $(jobs -p) 2>/dev/null; bash tests/servers.sh stop' EXIT
 while [ ! -s "$display_file" ]; do sleep 0.1; done
 export DISPLAY=":$(cat "$display_file")"
 dotnet test --no-build

@@ -260,7 +260,7 @@ namespace SFTP_FTP_Demo.Helper
                 }
 
                 string executingFilePath = Assembly.GetExecutingAssembly().CodeBase;
-                string executingFilePath2 = executingFilePath.Substring(8, executingFilePath.Length - 8);
+                string executingFilePath2 = new Uri(executingFilePath).LocalPath;
                 DirectoryInfo di = new DirectoryInfo(executingFilePath2).Parent;
                 string listFile = Path.Combine(di.FullName, "list.txt");
                 // A failed delete is ignored, because opening the writer with append false
