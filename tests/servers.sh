@@ -37,7 +37,8 @@ ChrootDirectory $state/root
 ForceCommand internal-sftp
 END
 /usr/sbin/sshd -f "$state/sshd_config"
-nohup /usr/bin/python3 -m pyftpdlib -i "$SERVER_HOST" -p "$FTP_PORT" -w -d "$state/root" \
+# pyftpdlib runs as the login, so that both servers' files are the login's.
+nohup setpriv --reuid "$LOGIN_USER" --regid "$LOGIN_USER" --clear-groups /usr/bin/python3 -m pyftpdlib -i "$SERVER_HOST" -p "$FTP_PORT" -w -d "$state/root" \
   -u "$LOGIN_USER" -P "$LOGIN_PASSWORD" >"$state/ftp.log" 2>&1 &
 echo $! > "$state/ftp.pid"
 nohup microsocks -i "$PROXY_HOST" -p "$PROXY_PORT" -u "$PROXY_USER" -P "$PROXY_PASSWORD" >"$state/socks.log" 2>&1 &
