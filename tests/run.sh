@@ -15,6 +15,6 @@ bash tests/servers.sh
 display_file=$(mktemp)
 Xvfb -displayfd 3 -nolisten tcp 3>"$display_file" 2>/dev/null &
 trap 'kill $(jobs -p) 2>/dev/null; bash tests/servers.sh stop' EXIT
-while [ ! -s "$display_file" ]; do sleep 0.1; done
+for i in $(seq 100); do [ -s "$display_file" ] && break; sleep 0.1; done
 export DISPLAY=":$(cat "$display_file")"
 dotnet test --no-build
