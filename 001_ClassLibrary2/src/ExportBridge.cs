@@ -34,10 +34,11 @@ namespace ClassLibrary2
 
         /// <summary>
         /// The exception fallbacks make GetBytes throw instead of writing '?'. IsEncodableInGbk
-        /// relies on that throw to detect characters GBK cannot hold.
+        /// relies on that throw to detect characters the output code page (GBK, or the fallback
+        /// of GetOutAnsi) cannot hold.
         /// </summary>
         private static readonly Encoding GbkStrict =
-            Encoding.GetEncoding(936, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
+            Encoding.GetEncoding(GetOutAnsi().CodePage, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
 
         // 输出统一使用 ANSI 代码页
         private static readonly Encoding OutAnsi = GetOutAnsi();
