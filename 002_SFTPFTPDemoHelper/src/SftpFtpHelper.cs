@@ -291,7 +291,8 @@ namespace SFTP_FTP_Demo.Helper
 
         /// <summary>
         /// Handles the top level of path. Entries run on parallel workers that share the result
-        /// list, so every Add is locked; List&lt;T&gt; does not support concurrent writes.
+        /// list and the session, so every Add and every listing below is locked; neither List&lt;T&gt;
+        /// nor Session supports concurrent calls.
         /// </summary>
         private static void GetFileFolderInfoFirst(string path, List<string> excludeFolderNameList, Session session, List<SftpFtpFileInfo> result)
         {
@@ -357,7 +358,11 @@ namespace SFTP_FTP_Demo.Helper
         {
             try
             {
-                RemoteDirectoryInfo directoryInfo = session.ListDirectory(path);
+                RemoteDirectoryInfo directoryInfo;
+                lock (session)
+                {
+                    directoryInfo = session.ListDirectory(path);
+                }
 
                 int count = 0;
 
@@ -410,6 +415,7 @@ namespace SFTP_FTP_Demo.Helper
                 {
                     return;
                 }
+                throw;
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -115,6 +116,19 @@ namespace SFTP_FTP_Demo.Helper.Tests
             Assert.Contains(list, i => i.IsDirectory && i.DirectoryFullName == @"data\list" + isSftp + @"\a");
             Assert.DoesNotContain(list, i => (i.DirectoryFullName ?? i.FileFullName).Contains("skip"));
             Assert.DoesNotContain(list, i => i.DirectoryName == "." || i.DirectoryName == "..");
+
+            // A folder that can't be listed (a GBK name, not UTF-8) fails the walk instead of being
+            // left out. tests/servers.sh lays the remote tree in /srv/sftpftp-test/root.
+            string gbkFolder = "/srv/sftpftp-test/root" + top + "/gbk";
+            Process.Start("bash", "-c \"mkdir -p " + gbkFolder + "/$'\\xd6\\xd0'\"").WaitForExit();
+            try
+            {
+                Assert.False(SftpFtpHelper.GetFileFolderInfo(connId, "skip,other"));
+            }
+            finally
+            {
+                Process.Start("rm", "-rf " + gbkFolder).WaitForExit();
+            }
         }
 
         [Theory]
