@@ -364,15 +364,15 @@ namespace ClassLibrary2
             int newCap = _cap;
             while (newCap < need) newCap *= 2;
 
-            IntPtr p2 = Marshal.AllocHGlobal(newCap);
+            IntPtr newBuf = Marshal.AllocHGlobal(newCap);
 
             // 块拷贝旧缓冲内容
             byte[] tmp = new byte[_cap];
             Marshal.Copy(_buf, tmp, 0, _cap);
-            Marshal.Copy(tmp, 0, p2, _cap);
+            Marshal.Copy(tmp, 0, newBuf, _cap);
 
             Marshal.FreeHGlobal(_buf);
-            _buf = p2;
+            _buf = newBuf;
             _cap = newCap;
         }
     }
