@@ -134,7 +134,7 @@ namespace SFTP_FTP_Demo.Helper
                 // IDs are the current count: 0, 1, 2 and so on. Entries are never removed, so IDs
                 // stay unique. Connecting to the same server twice yields two IDs.
                 int connId = conns.Count;
-                conns.Add(conns.Count, new Info() { ip = ip, port = port, isSftp = isSftp, password = password, userName = userName, needProxy = needProxy, proxyHost = proxyHost, proxyPort = proxyPort, proxyUserName = proxyUserName, proxyPassword = proxyPassword });
+                conns.Add(connId, new Info() { ip = ip, port = port, isSftp = isSftp, password = password, userName = userName, needProxy = needProxy, proxyHost = proxyHost, proxyPort = proxyPort, proxyUserName = proxyUserName, proxyPassword = proxyPassword });
                 return connId;
             }
             catch (Exception)
@@ -259,9 +259,8 @@ namespace SFTP_FTP_Demo.Helper
                     session.Close();
                 }
 
-                string executingFilePath = Assembly.GetExecutingAssembly().CodeBase;
-                string executingFilePath2 = new Uri(executingFilePath).LocalPath;
-                DirectoryInfo di = new DirectoryInfo(executingFilePath2).Parent;
+                string executingFilePath = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
+                DirectoryInfo di = new DirectoryInfo(executingFilePath).Parent;
                 string listFile = Path.Combine(di.FullName, "list.txt");
                 // A failed delete is ignored, because opening the writer with append false
                 // truncates the file anyway.
